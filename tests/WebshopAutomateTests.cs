@@ -11,6 +11,15 @@ public class WebshopAutomateTests : ProgramTests
 
     public WebshopAutomateTests(Host host) : base(host, "src/WebshopAutomate/bin/Debug/net10.0/WebshopAutomate.dll", "/extensions/WebshopAutomate/app", "Listening for requests...") { }
 
+    [Theory]
+    [InlineData("createoffer%20%7B%22customer%22:%2242%22%7D", "\n-createoffer\n{%22customer%22:%2242%22}\n", "WebshopAutomate Notification - New Offer")]
+    [InlineData("createinvoice%20%7B%22order%22:7%7D", "\n-createinvoice\n{%22order%22:7}\n", "WebshopAutomate Notification - New Purchase")]
+    public async Task CommandGoesToTheHostAndNoticeIsMailed(string command, string arguments, string subject)
+    {
+        Assert.Equal("Request received", await Host.Http.GetStringAsync(Url + command));
+        Assert.Equal(arguments, File.ReadAllText(host.Root + "/nFinance.log"));
+        Assert.Contains("To: owner@example.com", host.Mail(subject));
+    }
 
     [Fact]
     public async Task PostIsNotFound()

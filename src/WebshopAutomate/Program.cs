@@ -119,7 +119,7 @@ namespace WebshopAutomate
 
         static async Task ProcessRequestAsync(HttpListenerContext context)
         {
-            ExtensionAPI API = new ExtensionAPI(@"..\..\..\DB\");
+            ExtensionAPI API = new ExtensionAPI("../../../DB/");
 
             string requestUrl = context.Request.RawUrl;
             string httpMethod = context.Request.HttpMethod;
@@ -140,9 +140,9 @@ namespace WebshopAutomate
 
                 // Open nFinance.exe with the generated command
                 ProcessStartInfo startInfo = new ProcessStartInfo();
-                startInfo.FileName = Path.Combine(Environment.CurrentDirectory, @API.GetDatabaseFolderPath() + @"..\nFinance.exe");
+                startInfo.FileName = Path.Combine(Environment.CurrentDirectory, @API.GetDatabaseFolderPath() + "../nFinance.exe");
                 Console.WriteLine(startInfo.FileName + " " + command);
-                startInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, @API.GetDatabaseFolderPath() + @"..\");
+                startInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, @API.GetDatabaseFolderPath() + "../");
                 startInfo.Arguments = command;
                 startInfo.CreateNoWindow = true;
 
