@@ -116,20 +116,20 @@ class Launcher
         context.Response.Close();
     }
 
-    public static async Task SendEmailAsync(string recipient, string sender, string smtpHost, string password, string subject, string body, string replyTo = "noreply@example.com")
+    public static async Task SendEmailAsync(string password, string smtpHost, string username, string sender, string senderName, string subject, string body, string replyTo = "noreply@example.com")
     {
         try
         {
             var mailMessage = new MailMessage();
             var smtpClient = new SmtpClient(smtpHost);
-            mailMessage.From = new MailAddress(sender);
-            mailMessage.To.Add(recipient);
+            mailMessage.From = new MailAddress(sender, senderName);
+            mailMessage.To.Add(sender);
             mailMessage.IsBodyHtml = true;
             mailMessage.ReplyToList.Add(new MailAddress(replyTo));
             mailMessage.Subject = subject;
             mailMessage.Body = body;
             smtpClient.EnableSsl = true;
-            smtpClient.Credentials = new NetworkCredential(sender, password);
+            smtpClient.Credentials = new NetworkCredential(username, password);
             await smtpClient.SendMailAsync(mailMessage);
         }
         catch (Exception ex)

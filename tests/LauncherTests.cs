@@ -31,4 +31,14 @@ public class LauncherTests : ProgramTests
         Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
     }
 
+    [Theory]
+    [InlineData("get-info", "Webshop sitemap empty", "\"Webshop Assistant\" <assistant@example.com>")]
+    [InlineData("check-item", "Webshop item check is done", "\"C. Item (Webshop Assistant)\" <assistant@example.com>")]
+    public async Task NoticeIsMailedToTheSender(string script, string subject, string from)
+    {
+        Assert.Equal("default", await Host.Http.GetStringAsync(Url + "%20-" + script));
+        string mail = host.Mail(subject);
+        Assert.Contains("From: " + from, mail);
+        Assert.Contains("To: assistant@example.com", mail);
+    }
 }
