@@ -33,7 +33,7 @@ class Launcher
             while (true)
             {
                 HttpListenerContext context = await listener.GetContextAsync();
-                HandleRequestAsync(context);
+                HandleRequestAsync(context).ContinueWith(task => SendResponse500(context, task.Exception), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
     }
@@ -63,10 +63,10 @@ class Launcher
             startInfo.FileName = Path.Combine(Environment.CurrentDirectory, extAPI.GetDatabaseFolderPath() + "/Automation/Automation.exe"); // Path to the executable
             Console.WriteLine(startInfo.FileName + "||" + commandsFormated);
             startInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, extAPI.GetDatabaseFolderPath() + "/Automation"); ; // Path to the working directory
-            startInfo.Arguments = commandsFormated;
+            startInfo.ArgumentList.Add(commandsFormated);
             startInfo.CreateNoWindow = true;
 
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo = startInfo;
             process.Start();
             process.WaitForExit();
@@ -116,12 +116,19 @@ class Launcher
         context.Response.Close();
     }
 
+    static void SendResponse500(HttpListenerContext context, Exception ex)
+    {
+        Console.WriteLine("[Request Exception]:" + ex.InnerException.Message);
+        context.Response.StatusCode = 500;
+        context.Response.Close();
+    }
+
     public static async Task SendEmailAsync(string password, string smtpHost, string username, string sender, string senderName, string subject, string body, string replyTo = "noreply@example.com")
     {
         try
         {
-            var mailMessage = new MailMessage();
-            var smtpClient = new SmtpClient(smtpHost);
+            using var mailMessage = new MailMessage();
+            using var smtpClient = new SmtpClient(smtpHost);
             mailMessage.From = new MailAddress(sender, senderName);
             mailMessage.To.Add(sender);
             mailMessage.IsBodyHtml = true;

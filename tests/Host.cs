@@ -1,9 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 [CollectionDefinition("Programs")]
@@ -34,6 +37,15 @@ public class Host : IDisposable
         info.Environment["SSL_CERT_FILE"] = Root + "/cert.pem";
         info.Environment["PYTHONUNBUFFERED"] = "1";
         return Process.Start(info);
+    }
+
+    // Sends the request line as written, quotes included, as curl does; HttpClient would escape them.
+    public static string RawGet(int port, string target)
+    {
+        using var client = new TcpClient("localhost", port);
+        using var stream = client.GetStream();
+        stream.Write(Encoding.ASCII.GetBytes("GET " + target + " HTTP/1.0\r\nHost: localhost\r\n\r\n"));
+        return new StreamReader(stream).ReadToEnd();
     }
 
     public Process Launch(string dll, string directory, string ready)
@@ -75,6 +87,20 @@ public abstract class ProgramTests : IDisposable
     {
         this.host = host;
         program = host.Launch(dll, directory, ready);
+    }
+
+    // Asks for the url while the file is moved away, as when the tool or host program can't be started.
+    protected async Task<HttpStatusCode> StatusWithout(string file, string url)
+    {
+        File.Move(host.Root + file, host.Root + file + ".off");
+        try
+        {
+            return (await Host.Http.GetAsync(url)).StatusCode;
+        }
+        finally
+        {
+            File.Move(host.Root + file + ".off", host.Root + file);
+        }
     }
 
     public void Dispose()

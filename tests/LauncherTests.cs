@@ -16,6 +16,8 @@ public class LauncherTests : ProgramTests
     {
         Assert.Equal("default", await Host.Http.GetStringAsync(Url + "%20-update%20prices"));
         Assert.Equal("Automation.exe%20-update%20prices\n", File.ReadAllText(host.Root + "/webshop_automation_1.0/Automation/args.log"));
+        Assert.EndsWith("default", Host.RawGet(4747, "/?script=%20-update%20\"spring\""));
+        Assert.Equal("Automation.exe%20-update%20\"spring\"\n", File.ReadAllText(host.Root + "/webshop_automation_1.0/Automation/args.log"));
     }
 
     [Fact]
@@ -29,6 +31,12 @@ public class LauncherTests : ProgramTests
     {
         var response = await Host.Http.PostAsync(Url, new StringContent("x"));
         Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task FailureIsAnswered()
+    {
+        Assert.Equal(HttpStatusCode.InternalServerError, await StatusWithout("/webshop_automation_1.0/Automation/Automation.exe", Url + "%20-update"));
     }
 
     [Theory]

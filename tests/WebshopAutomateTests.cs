@@ -13,12 +13,18 @@ public class WebshopAutomateTests : ProgramTests
 
     [Theory]
     [InlineData("createoffer%20%7B%22customer%22:%2242%22%7D", "\n-createoffer\n{%22customer%22:%2242%22}\n", "WebshopAutomate Notification - New Offer")]
-    [InlineData("createinvoice%20%7B%22order%22:7%7D", "\n-createinvoice\n{%22order%22:7}\n", "WebshopAutomate Notification - New Purchase")]
-    public async Task CommandGoesToTheHostAndNoticeIsMailed(string command, string arguments, string subject)
+    [InlineData("createinvoice%20%7B\"order\":\"7\"%7D", "\n-createinvoice\n{\"order\":\"7\"}\n", "WebshopAutomate Notification - New Purchase")]
+    public void CommandGoesToTheHostAndNoticeIsMailed(string command, string arguments, string subject)
     {
-        Assert.Equal("Request received", await Host.Http.GetStringAsync(Url + command));
+        Assert.EndsWith("Request received", Host.RawGet(8080, "/" + command));
         Assert.Equal(arguments, File.ReadAllText(host.Root + "/nFinance.log"));
         Assert.Contains("To: owner@example.com", host.Mail(subject));
+    }
+
+    [Fact]
+    public async Task FailureIsAnswered()
+    {
+        Assert.Equal(HttpStatusCode.InternalServerError, await StatusWithout("/nFinance.exe", Url + "createoffer"));
     }
 
     [Fact]

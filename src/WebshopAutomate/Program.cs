@@ -20,8 +20,8 @@ namespace WebshopAutomate
         {
             try
             {
-                MailMessage mail = new MailMessage();
-                SmtpClient smtpClient = new SmtpClient(smtpServer);
+                using MailMessage mail = new MailMessage();
+                using SmtpClient smtpClient = new SmtpClient(smtpServer);
 
                 mail.From = new MailAddress(fromEmail);
                 mail.To.Add(toEmail);
@@ -91,7 +91,7 @@ namespace WebshopAutomate
                 while (true)
                 {
                     var context = await listener.GetContextAsync();
-                    ProcessRequestAsync(context);
+                    ProcessRequestAsync(context).ContinueWith(task => SendServerError(context, task.Exception), TaskContinuationOptions.OnlyOnFaulted);
                 }
             }
             finally
@@ -102,7 +102,7 @@ namespace WebshopAutomate
 
         static async Task ProcessRequestsAsync(HttpListener listener, CancellationToken cancellationToken)
         {
-            while (!cancellationToken.IsCancellationRequested)
+            while (!cancellationToken.IsCancellationRequested && listener.IsListening)
             {
                 try
                 {
@@ -143,10 +143,14 @@ namespace WebshopAutomate
                 startInfo.FileName = Path.Combine(Environment.CurrentDirectory, @API.GetDatabaseFolderPath() + "../nFinance.exe");
                 Console.WriteLine(startInfo.FileName + " " + command);
                 startInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, @API.GetDatabaseFolderPath() + "../");
-                startInfo.Arguments = command;
+                startInfo.ArgumentList.Add("");
+                foreach (string argument in command.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1))
+                {
+                    startInfo.ArgumentList.Add(argument);
+                }
                 startInfo.CreateNoWindow = true;
 
-                Process process = new Process();
+                using Process process = new Process();
                 process.StartInfo = startInfo;
                 process.Start();
                 process.WaitForExit();
@@ -209,6 +213,13 @@ namespace WebshopAutomate
         static void SendNotFound(HttpListenerContext context)
         {
             context.Response.StatusCode = (int)HttpStatusCode.NotFound;
+            context.Response.Close();
+        }
+
+        static void SendServerError(HttpListenerContext context, Exception ex)
+        {
+            Console.WriteLine("Error processing request: " + ex.InnerException.Message);
+            context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
             context.Response.Close();
         }
     }
