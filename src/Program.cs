@@ -46,10 +46,6 @@ class Launcher
 
         if (httpMethod == "GET")
         {
-
-            string remoteIpAddress = context.Request.RemoteEndPoint.Address.ToString();
-            string headers = context.Request.Headers.ToString();
-
             // Remove "/?" from the URL
             string commandsFormated = url.Replace("/?", "");
             commandsFormated = commandsFormated.Replace("script=", "");
@@ -62,7 +58,7 @@ class Launcher
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = Path.Combine(Environment.CurrentDirectory, extAPI.GetDatabaseFolderPath() + "/Automation/Automation.exe"); // Path to the executable
             Console.WriteLine(startInfo.FileName + "||" + commandsFormated);
-            startInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, extAPI.GetDatabaseFolderPath() + "/Automation"); ; // Path to the working directory
+            startInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, extAPI.GetDatabaseFolderPath() + "/Automation"); // Path to the working directory
             startInfo.ArgumentList.Add(commandsFormated);
             startInfo.CreateNoWindow = true;
 
@@ -95,7 +91,7 @@ class Launcher
 
             Console.WriteLine("[EXIT CODE] " + process.ExitCode);
 
-            byte[] buffer = System.Text.Encoding.UTF8.GetBytes(response);
+            byte[] buffer = Encoding.UTF8.GetBytes(response);
 
 
             context.Response.StatusCode = 200;
