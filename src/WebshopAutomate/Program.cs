@@ -126,10 +126,6 @@ namespace WebshopAutomate
 
             if (httpMethod == "GET")
             {
-                var clientIpAddress = context.Request.RemoteEndPoint.Address.ToString();
-
-                var requestHeaders = context.Request.Headers.ToString();
-
                 // Replace "%7B" with "{" and "%7D" with "}"
                 string command = requestUrl.Replace("%7B", "{");
                 command = command.Replace("%7D", "}");
@@ -140,9 +136,9 @@ namespace WebshopAutomate
 
                 // Open nFinance.exe with the generated command
                 ProcessStartInfo startInfo = new ProcessStartInfo();
-                startInfo.FileName = Path.Combine(Environment.CurrentDirectory, @API.GetDatabaseFolderPath() + "../nFinance.exe");
+                startInfo.FileName = Path.Combine(Environment.CurrentDirectory, API.GetDatabaseFolderPath() + "../nFinance.exe");
                 Console.WriteLine(startInfo.FileName + " " + command);
-                startInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, @API.GetDatabaseFolderPath() + "../");
+                startInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, API.GetDatabaseFolderPath() + "../");
                 startInfo.ArgumentList.Add("");
                 foreach (string argument in command.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1))
                 {
